@@ -24,16 +24,16 @@ internal static class VisibilityFix
 		// untouched.
 		FieldInfo field = __instance.GetType().GetField("player");
 		PlayerControllerB val = ((field == null) ? null : (field.GetValue(__instance) as PlayerControllerB));
-		if (!Object.op_Implicit((Object)(object)val) || !Object.op_Implicit((Object)(object)val.thisPlayerModel))
+		if (!(bool)(Object)(object)val || !(bool)(Object)(object)val.thisPlayerModel)
 		{
 			return;
 		}
 		bool flag = Field<bool>(__instance, "isAttached");
 		Renderer val2 = RendererOf(__instance, "bodyRenderer");
-		bool num = Object.op_Implicit((Object)(object)GameNetworkManager.Instance) && (Object)(object)val == (Object)(object)GameNetworkManager.Instance.localPlayerController;
+		bool num = (bool)(Object)(object)GameNetworkManager.Instance && (Object)(object)val == (Object)(object)GameNetworkManager.Instance.localPlayerController;
 		// Shadow-only applies just when attached, local, alive, and the game has already disabled
 		// the body renderer for first person.
-		bool flag2 = flag && num && Object.op_Implicit((Object)(object)val2) && !val2.enabled && !val.isPlayerDead;
+		bool flag2 = flag && num && (bool)(Object)(object)val2 && !val2.enabled && !val.isPlayerDead;
 		// A local wearer whose body renderer is hidden stays on the player model's own layer and
 		// only casts a shadow; everyone else is moved to a layer the local camera draws.
 		int num2 = (flag2 ? ((Component)val.thisPlayerModel).gameObject.layer : VisibleLayer(val));
@@ -42,7 +42,7 @@ internal static class VisibilityFix
 		Place(__instance, "tailRenderer", num2, flag2);
 		Place(__instance, "tankRenderer", num2, flag2);
 		Renderer val3 = RendererOf(__instance, "armsRenderer");
-		if (Object.op_Implicit((Object)(object)val3))
+		if ((bool)(Object)(object)val3)
 		{
 			val3.shadowCastingMode = ShadowCastingMode.Off;
 		}
@@ -57,11 +57,11 @@ internal static class VisibilityFix
 	{
 		int layer = ((Component)player.thisPlayerModel).gameObject.layer;
 		Camera val = (Camera)null;
-		if (Object.op_Implicit((Object)(object)GameNetworkManager.Instance) && Object.op_Implicit((Object)(object)GameNetworkManager.Instance.localPlayerController))
+		if ((bool)(Object)(object)GameNetworkManager.Instance && (bool)(Object)(object)GameNetworkManager.Instance.localPlayerController)
 		{
 			val = GameNetworkManager.Instance.localPlayerController.gameplayCamera;
 		}
-		if (!Object.op_Implicit((Object)(object)val))
+		if (!(bool)(Object)(object)val)
 		{
 			// With no local camera, layer 23 falls back to layer 0; any other layer is kept.
 			if (layer != 23)
@@ -89,7 +89,7 @@ internal static class VisibilityFix
 	private static void Place(MonoBehaviour handler, string fieldName, int layer, bool shadowOnly)
 	{
 		Renderer val = RendererOf(handler, fieldName);
-		if (!Object.op_Implicit((Object)(object)val))
+		if (!(bool)(Object)(object)val)
 		{
 			return;
 		}
