@@ -1,0 +1,34 @@
+using CompanyIssuedProtogen.Protogen;
+using GameNetcodeStuff;
+using UnityEngine;
+
+/// <summary>
+/// Drives the game stand-in the way a player would.
+/// </summary>
+internal static class Play
+{
+    public static PlayerControllerB Local => GameNetworkManager.Instance.localPlayerController;
+
+    /// <summary>
+    /// A new round with the local player first, run for one frame.
+    /// </summary>
+    public static StartOfRound Begin(int players = 2, bool asHost = true)
+    {
+        Host.HeldKeys.Clear();
+        var round = StartOfRound.Begin(players, asHost);
+        Host.Step();
+        return round;
+    }
+
+    public static void Press(KeyCode key)
+    {
+        Host.HeldKeys.Add(key);
+        Host.Step();
+        Host.HeldKeys.Remove(key);
+        Host.Step();
+    }
+
+    public static bool Wears(PlayerControllerB player) => ProtogenManager.HasProtogen(player, out _);
+
+    public static ProtogenHandler Protogen(PlayerControllerB player) => ProtogenManager.HasProtogen(player, out var protogen) ? protogen : null;
+}
