@@ -1,3 +1,4 @@
+using System.Linq;
 using CompanyIssuedProtogen.Protogen;
 using GameNetcodeStuff;
 using UnityEngine;
@@ -29,6 +30,19 @@ internal static class Play
     }
 
     public static bool Wears(PlayerControllerB player) => ProtogenManager.HasProtogen(player, out _);
+
+    /// <summary>
+    /// The bone of that name under a root, depth first.
+    /// </summary>
+    public static Transform Bone(Transform root, string name) => root.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
+
+    /// <summary>
+    /// The player's own rig, which the protogen follows.
+    /// </summary>
+    public static Transform Rig(PlayerControllerB player) => player.GetComponentInChildren<LODGroup>().transform.Find("metarig");
+
+    public static void Near(Vector3 expected, Vector3 actual, float tolerance = 1e-3f) =>
+        Xunit.Assert.True((expected - actual).magnitude < tolerance, $"expected {expected}, got {actual}");
 
     public static ProtogenHandler Protogen(PlayerControllerB player) => ProtogenManager.HasProtogen(player, out var protogen) ? protogen : null;
 }
