@@ -58,12 +58,10 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var info = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = info;
             Logger = new ManualLogSource(info.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"));
         }
 
-        public BepInPlugin Info { get; }
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
     }

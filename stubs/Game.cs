@@ -94,7 +94,6 @@ namespace GameNetcodeStuff
             Rig.Build(corpse.transform, "metarig", Rig.Body);
             var info = corpse.AddComponent<DeadBodyInfo>();
             info.playerScript = deadPlayerController;
-            info.playerObjectId = playerId;
             info.causeOfDeath = (CauseOfDeath)causeOfDeath;
             deadPlayerController.deadBody = info;
             StartOfRound.RoundObjects.Add(corpse);
@@ -224,7 +223,6 @@ public class QuickMenuManager : MonoBehaviour
 public class DeadBodyInfo : MonoBehaviour
 {
     public PlayerControllerB playerScript;
-    public int playerObjectId;
     public CauseOfDeath causeOfDeath;
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -10,7 +10,6 @@ namespace Unity.Netcode
     [AttributeUsage(AttributeTargets.Method)]
     public class ServerRpcAttribute : Attribute
     {
-        public bool RequireOwnership = true;
     }
 
     [AttributeUsage(AttributeTargets.Method)]
@@ -70,10 +69,7 @@ namespace RuntimeNetcodeRPCValidator
 
         public NetcodeValidator(string pluginGuid)
         {
-            PluginGuid = pluginGuid;
         }
-
-        public string PluginGuid { get; }
 
         /// <summary>
         /// On loopback every RPC already runs where it is called, so there is nothing to reroute.

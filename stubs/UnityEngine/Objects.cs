@@ -393,10 +393,6 @@ namespace UnityEngine
             get => up;
             internal set => up = value;
         }
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
-
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public Transform Find(string childName) => children.FirstOrDefault(c => c.name == childName);

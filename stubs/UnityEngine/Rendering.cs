@@ -34,8 +34,6 @@ namespace UnityEngine
         /// </summary>
         public Color[] GetPixels() => (Color[])pixels.Clone();
 
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
-
         public void SetPixels(Color[] colors) => SetPixels(0, 0, width, height, colors);
 
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
@@ -117,8 +115,6 @@ namespace UnityEngine
         public Texture GetTexture(string property) => textures.TryGetValue(property, out var texture) ? texture : null;
 
         public void Clear() => textures.Clear();
-
-        public bool isEmpty => textures.Count == 0;
     }
 
     public class Renderer : Component
@@ -246,8 +242,6 @@ namespace UnityEngine
             }
             triangles[submesh] = indices;
         }
-
-        public int[] GetTriangles(int submesh) => triangles[submesh] ?? new int[0];
 
         public void RecalculateBounds()
         {

@@ -48,7 +48,7 @@ public class LooksTests
         Assert.Same(kit.ears, Slot(protogen.earsRenderer, -1));
         Assert.Same(kit.tail, Slot(protogen.tailRenderer, -1));
         // Blank masks leave the light layout's base colour, the secondary one.
-        Assert.True(kit.body.GetPixel(500, 500) == kit.secondaryColor);
+        Assert.True(kit.body.GetPixels()[500] == kit.secondaryColor);
 
         var again = ProtogenTextures.BuildTextures(4242);
         Assert.Equal(kit.body.GetPixels(), again.body.GetPixels());

@@ -41,9 +41,9 @@ public class CustomizationTests
             Look(false, "#33AAFF", "101820", "striped");
             Host.Step();
             // Both colours set: the dark layout, primary as base and secondary in the pattern.
-            Assert.True(kit.body.GetPixel(1, 0) == Sky);
-            Assert.True(kit.body.GetPixel(0, 0) == new Color(0x10 / 255f, 0x18 / 255f, 0x20 / 255f));
-            Assert.True(kit.ears.GetPixel(3, 3) == Sky);
+            Assert.True(kit.body.GetPixels()[1] == Sky);
+            Assert.True(kit.body.GetPixels()[0] == new Color(0x10 / 255f, 0x18 / 255f, 0x20 / 255f));
+            Assert.True(kit.ears.GetPixels()[3] == Sky);
 
             // A colour that does not parse is left out and the kit's own kept.
             Look(false, "zz1122", "", "Profile");
@@ -112,12 +112,12 @@ public class CustomizationTests
         Customization.Remember(other.playerSteamId, Customization.Unpack(true, -1, -1, 0));
         other.GetComponent<ProtogenSync>().SetEnabledServerRpc(true);
         var kit = ProtogenManager.GetTextureKit(other.playerSteamId);
-        Assert.False(kit.body.GetPixel(0, 0) == Red);
+        Assert.False(kit.body.GetPixels()[0] == Red);
 
         Host.Step();
-        Assert.True(kit.body.GetPixel(0, 0) == Red);
+        Assert.True(kit.body.GetPixels()[0] == Red);
 
         sync.SetLookServerRpc(true, -1, -1, 0);
-        Assert.False(kit.body.GetPixel(0, 0) == Red);
+        Assert.False(kit.body.GetPixels()[0] == Red);
     }
 }
