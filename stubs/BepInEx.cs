@@ -17,12 +17,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -37,12 +35,7 @@ namespace BepInEx
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 
     public static class Paths
@@ -71,18 +64,18 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
+        private readonly string sourceName;
+
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            this.sourceName = sourceName;
         }
-
-        public string SourceName { get; }
 
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
 
-        private void Write(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
+        private void Write(string level, object data) => Console.WriteLine($"[{level,-7}:{sourceName,10}] {data}");
     }
 }
 
@@ -120,16 +113,6 @@ namespace BepInEx.Configuration
         public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues);
     }
 
-    public class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting)
-        {
-            ChangedSetting = changedSetting;
-        }
-
-        public ConfigEntryBase ChangedSetting { get; }
-    }
-
     public abstract class ConfigEntryBase
     {
         internal string Section, Key;
@@ -151,7 +134,7 @@ namespace BepInEx.Configuration
             {
                 this.value = value;
                 File.Save();
-                File.OnSettingChanged(this);
+                File.OnSettingChanged();
             }
         }
 
@@ -194,7 +177,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
+        public event EventHandler SettingChanged;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -218,7 +201,7 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        internal void OnSettingChanged(ConfigEntryBase entry) => SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
+        internal void OnSettingChanged() => SettingChanged?.Invoke(this, EventArgs.Empty);
 
         public void Save()
         {

@@ -159,13 +159,10 @@ public class GameNetworkManager : MonoBehaviour
 public class HUDManager : MonoBehaviour
 {
     public static HUDManager Instance { get; private set; }
-    public readonly List<string> tips = new();
-
     private void Awake() => Instance = this;
 
     public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1")
     {
-        tips.Add($"{headerText}: {bodyText}");
         Debug.Log($"Tip: {headerText} / {bodyText}");
     }
 
@@ -249,7 +246,6 @@ public class DeadBodyInfo : MonoBehaviour
 
 public class UnlockableItem
 {
-    public string unlockableName;
     public Material suitMaterial;
 }
 
@@ -361,7 +357,7 @@ public class StartOfRound : MonoBehaviour
             var texture = new Texture2D(4, 4) { name = suit };
             texture.SetPixels(Enumerable.Repeat(colour, 16).ToArray());
             var material = new Material(Shader.Find("HDRP/Lit")) { name = suit, mainTexture = texture };
-            round.unlockablesList.unlockables.Add(new UnlockableItem { unlockableName = suit, suitMaterial = material });
+            round.unlockablesList.unlockables.Add(new UnlockableItem { suitMaterial = material });
         }
 
         round.allPlayerScripts = Enumerable.Range(0, players).Select(i => BuildPlayer(i, round, quickMenu)).ToArray();
@@ -423,9 +419,14 @@ public class StartOfRound : MonoBehaviour
 /// </summary>
 internal static class Rig
 {
-    internal static readonly (string Name, string Parent, Vector3 Offset)[] Body = Side("L", -1).Concat(Side("R", 1)).Prepend(("spine.004_end", "spine.004", new Vector3(0, 0.2f, 0)))
-        .Prepend(("spine.004", "spine.003", new Vector3(0, 0.3f, 0))).Prepend(("spine.003", "spine.001", new Vector3(0, 0.3f, 0)))
-        .Prepend(("spine.001", "spine", new Vector3(0, 0.2f, 0))).Prepend(("spine", null, new Vector3(0, 1, 0))).ToArray();
+    internal static readonly (string Name, string Parent, Vector3 Offset)[] Body = new (string, string, Vector3)[]
+    {
+        ("spine", null, new Vector3(0, 1, 0)),
+        ("spine.001", "spine", new Vector3(0, 0.2f, 0)),
+        ("spine.003", "spine.001", new Vector3(0, 0.3f, 0)),
+        ("spine.004", "spine.003", new Vector3(0, 0.3f, 0)),
+        ("spine.004_end", "spine.004", new Vector3(0, 0.2f, 0)),
+    }.Concat(Side("L", -1)).Concat(Side("R", 1)).ToArray();
 
     internal static readonly (string Name, string Parent, Vector3 Offset)[] Arms = Body.Where(b => b.Name == "spine.003" || b.Parent != null && !b.Name.StartsWith("spine") && !IsLeg(b.Name))
         .Select(b => b.Name == "spine.003" ? (b.Name, null, new Vector3(0, 1.5f, 0)) : b).ToArray();

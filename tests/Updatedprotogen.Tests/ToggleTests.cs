@@ -13,15 +13,17 @@ public class ToggleTests
         Plugin.Toggle.Value = new KeyboardShortcut(KeyCode.F);
         Play.Begin();
 
+        var logged = PluginsFixture.Log.Length;
         Play.Press(KeyCode.F);
         Assert.True(Play.Wears(Play.Local));
         Assert.False(Play.Local.thisPlayerModel.enabled);
-        Assert.Equal("Protogen: On", HUDManager.Instance.tips[^1]);
+        Assert.Contains("Tip: Protogen / On", PluginsFixture.Log.Substring(logged));
 
+        logged = PluginsFixture.Log.Length;
         Play.Press(KeyCode.F);
         Assert.False(Play.Wears(Play.Local));
         Assert.True(Play.Local.thisPlayerModel.enabled);
-        Assert.Equal("Protogen: Off", HUDManager.Instance.tips[^1]);
+        Assert.Contains("Tip: Protogen / Off", PluginsFixture.Log.Substring(logged));
     }
 
     [Fact]
