@@ -1,6 +1,7 @@
 // The host: BepInEx creates each plugin (001 first, then 002, which needs it), and the game runs a
 // round with the local player and one other. Each line of standard input is typed into the
-// terminal and submitted; the answer and who wears a protogen are printed.
+// terminal and submitted; the answer and who wears a protogen are printed. With the argument 001,
+// only 001 is installed, and each line names a key that the local player presses instead.
 using System;
 using System.IO;
 using System.Linq;
@@ -12,7 +13,11 @@ using UnityEngine;
 Paths.ConfigPath = Path.Combine(Directory.GetCurrentDirectory(), "config");
 var manager = new GameObject("BepInEx_Manager");
 manager.AddComponent<CompanyIssuedProtogen.Plugin>();
-manager.AddComponent<UpdatedprotogenCommand.Plugin>();
+var alone = args.Contains("001");
+if (!alone)
+{
+    manager.AddComponent<UpdatedprotogenCommand.Plugin>();
+}
 
 var round = StartOfRound.Begin(2);
 foreach (var player in round.allPlayerScripts)
@@ -25,15 +30,33 @@ foreach (var player in round.allPlayerScripts)
 Host.Steps(3);
 
 var terminal = UnityEngine.Object.FindObjectsOfType<Terminal>()[0];
-terminal.BeginUsingTerminal();
+if (!alone)
+{
+    terminal.BeginUsingTerminal();
+}
 string line;
 while ((line = Console.ReadLine()) != null)
 {
-    terminal.Type(line);
-    terminal.OnSubmit();
-    Host.Steps(3);
-    Console.WriteLine("> " + line);
-    Console.WriteLine(terminal.currentNode.displayText.TrimEnd());
+    if (alone)
+    {
+        // Held for one frame, then let go; a line that names no key presses nothing.
+        if (Enum.TryParse(line.Trim(), out KeyCode key) && key != KeyCode.None)
+        {
+            Host.HeldKeys.Add(key);
+            Host.Step();
+            Host.HeldKeys.Remove(key);
+        }
+        Host.Steps(3);
+        Console.WriteLine("> " + line);
+    }
+    else
+    {
+        terminal.Type(line);
+        terminal.OnSubmit();
+        Host.Steps(3);
+        Console.WriteLine("> " + line);
+        Console.WriteLine(terminal.currentNode.displayText.TrimEnd());
+    }
     var wearing = round.allPlayerScripts.Where(p => p.transform.Find("ProtoPrefab(Clone)")).Select(p => p.name);
     Console.WriteLine("Wearing a protogen: " + (wearing.Any() ? string.Join(", ", wearing) : "nobody"));
 }
