@@ -37,24 +37,22 @@ if (!alone)
 string line;
 while ((line = Console.ReadLine()) != null)
 {
-    if (alone)
-    {
-        // Held for one frame, then let go; a line that names no key presses nothing.
-        if (Enum.TryParse(line.Trim(), out KeyCode key) && key != KeyCode.None)
-        {
-            Host.HeldKeys.Add(key);
-            Host.Step();
-            Host.HeldKeys.Remove(key);
-        }
-        Host.Steps(3);
-        Console.WriteLine("> " + line);
-    }
-    else
+    if (!alone)
     {
         terminal.Type(line);
         terminal.OnSubmit();
-        Host.Steps(3);
-        Console.WriteLine("> " + line);
+    }
+    else if (Enum.TryParse(line.Trim(), out KeyCode key))
+    {
+        // Held for one frame, then let go; a line that names no key presses nothing.
+        Host.HeldKeys.Add(key);
+        Host.Step();
+        Host.HeldKeys.Remove(key);
+    }
+    Host.Steps(3);
+    Console.WriteLine("> " + line);
+    if (!alone)
+    {
         Console.WriteLine(terminal.currentNode.displayText.TrimEnd());
     }
     var wearing = round.allPlayerScripts.Where(p => p.transform.Find("ProtoPrefab(Clone)")).Select(p => p.name);

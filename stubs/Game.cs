@@ -35,7 +35,6 @@ namespace GameNetcodeStuff
         public ulong actualClientId;
         public ulong playerSteamId;
         public int currentSuitID;
-        public int playerLevelNumber;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Start()
@@ -130,9 +129,10 @@ namespace TMPro
     public class TMP_InputField : UnityEngine.UI.Selectable
     {
         public string text = "";
-        public bool isFocused;
 
-        public void ActivateInputField() => isFocused = true;
+        public void ActivateInputField()
+        {
+        }
     }
 }
 
@@ -169,7 +169,6 @@ public class HUDManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetLevelOfPlayer(PlayerControllerB playerScript, int playerLevelIndex, bool hasBeta)
     {
-        playerScript.playerLevelNumber = playerLevelIndex;
     }
 
     /// <summary>
@@ -202,18 +201,15 @@ public class HUDManager : MonoBehaviour
 public class QuickMenuManager : MonoBehaviour
 {
     public bool isMenuOpen;
-    public readonly List<int> playerListSlots = new();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddUserToPlayerList(ulong steamId, string playerName, int playerObjectId)
     {
-        playerListSlots.Add(playerObjectId);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RemoveUserFromPlayerList(int playerObjectId)
     {
-        playerListSlots.Remove(playerObjectId);
     }
 }
 

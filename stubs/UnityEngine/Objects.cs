@@ -110,7 +110,6 @@ namespace UnityEngine
         /// False for prefabs inside an asset bundle: they get no messages and no frames.
         /// </summary>
         internal bool inScene;
-        private bool active = true;
         public int layer;
 
         public GameObject(string name) : this(name, true)
@@ -130,28 +129,10 @@ namespace UnityEngine
 
         public Transform transform => (Transform)components[0];
         public GameObject gameObject => this;
-        public bool activeSelf => active;
-        public bool activeInHierarchy => active && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
-
-        public void SetActive(bool value)
-        {
-            if (active == value)
-            {
-                return;
-            }
-            active = value;
-            foreach (var behaviour in GetComponentsInChildren<Behaviour>(true))
-            {
-                if (value)
-                {
-                    behaviour.Enable();
-                }
-                else
-                {
-                    behaviour.Disable();
-                }
-            }
-        }
+        /// <summary>
+        /// Nothing here deactivates an object, so every object is active.
+        /// </summary>
+        public bool activeSelf => true;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -182,20 +163,16 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var found = new List<T>();
-            Collect(this, found, includeInactive);
+            Collect(this, found);
             return found.ToArray();
         }
 
-        private static void Collect<T>(GameObject gameObject, List<T> found, bool includeInactive)
+        private static void Collect<T>(GameObject gameObject, List<T> found)
         {
-            if (!includeInactive && !gameObject.activeSelf)
-            {
-                return;
-            }
             found.AddRange(gameObject.components.OfType<T>());
             foreach (var child in gameObject.transform.children)
             {
-                Collect(child.gameObject, found, includeInactive);
+                Collect(child.gameObject, found);
             }
         }
 
@@ -217,7 +194,7 @@ namespace UnityEngine
 
         private GameObject CloneInto(Transform parent, Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(parent is null ? name + "(Clone)" : name) { layer = layer, active = active };
+            var copy = new GameObject(parent is null ? name + "(Clone)" : name) { layer = layer };
             map[this] = copy;
             copy.components.Clear();
             foreach (var component in components)
@@ -342,7 +319,7 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled => enabledSelf && gameObject.activeInHierarchy && !destroyed;
+        public bool isActiveAndEnabled => enabledSelf && !destroyed;
 
         internal override void Enable()
         {

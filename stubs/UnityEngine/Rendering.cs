@@ -312,9 +312,9 @@ namespace UnityEngine.UI
 {
     public class Selectable : MonoBehaviour
     {
-        public static Selectable current { get; private set; }
-
-        public void Select() => current = this;
+        public void Select()
+        {
+        }
     }
 }
 
