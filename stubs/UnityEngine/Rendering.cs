@@ -65,7 +65,7 @@ namespace UnityEngine
         /// <summary>
         /// The shaders that the game itself ships, which Shader.Find can always reach.
         /// </summary>
-        private static readonly Dictionary<string, Shader> Loaded = new() { ["HDRP/Lit"] = new Shader("HDRP/Lit") };
+        private static readonly Dictionary<string, Shader> Loaded = new() { ["HDRP/Lit"] = new Shader("HDRP/Lit"), ["HDRP/Unlit"] = new Shader("HDRP/Unlit") };
 
         internal Shader(string name)
         {

@@ -32,6 +32,19 @@ public class BodyTests
     }
 
     [Fact]
+    public void HandlerLeftWithoutAPlayerRunsQuietly()
+    {
+        var other = Play.Begin().allPlayerScripts[1];
+        ProtogenManager.Apply(other, true);
+        var protogen = Play.Protogen(other);
+        protogen.RemoveFromPlayer();
+        var logged = PluginsFixture.Log.Length;
+        Host.Step();
+        Assert.DoesNotContain("Exception", PluginsFixture.Log.Substring(logged));
+        Object.Destroy(protogen.gameObject);
+    }
+
+    [Fact]
     public void ModelFollowsTheRig()
     {
         var other = Play.Begin().allPlayerScripts[1];

@@ -163,7 +163,10 @@ public class LooksTests
         Expect(ProtogenPrefabs.face_dance);
         other.playerBodyAnimator.SetInteger("emoteNumber", 2);
         Expect(ProtogenPrefabs.face_point);
+        Assert.Same(Shader.Find("HDRP/Lit"), body.sharedMaterials[3].shader);
         other.isPlayerDead = true;
         Expect(ProtogenPrefabs.face_none);
+        // The blank screen stays unlit, on the game's own unlit shader.
+        Assert.Same(Shader.Find("HDRP/Unlit"), body.sharedMaterials[3].shader);
     }
 }

@@ -15,9 +15,9 @@ namespace CompanyIssuedProtogen.Protogen
             Transform target = FindMetarig(protogen.player);
 
             GameObject objects = protogen.gameObject;
-            // The IK handler is added even when no metarig is found, so UpdateIKTargets still
-            // finds it.
-            objects.AddComponent<SimpleIKHandler>();
+            // The IK handler is there even when no metarig is found, so UpdateIKTargets still
+            // finds it. Only a missing one is added, so handlers never stack on one object.
+            if (!objects.GetComponent<SimpleIKHandler>()) objects.AddComponent<SimpleIKHandler>();
             BoneMimicHandler bones = objects.AddComponent<BoneMimicHandler>();
 
             // Without a target the returned handler has no pairs, so the avatar stays put but

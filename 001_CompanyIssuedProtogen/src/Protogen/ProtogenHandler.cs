@@ -274,8 +274,10 @@ namespace CompanyIssuedProtogen.Protogen
         private void Update() { }
         private void LateUpdate()
         {
+            // A handler without a player (not yet attached, or removed) has nothing to follow.
+            if (!player) return;
             // The vanilla body is hidden every frame since the game can re-enable it.
-            if (player) PlayerPatch.HideVanillaBody(player);
+            PlayerPatch.HideVanillaBody(player);
             UpdateVisuals();
             UpdateExpression();
         }

@@ -167,8 +167,8 @@ internal static class ProtogenPrefabs
     }
 
     /// <summary>
-    /// Points every bundle material at the game's HDRP/Lit shader so the materials render with the
-    /// shader from the running game.
+    /// Points every bundle material at the game's HDRP/Lit shader, and the unlit screen material at
+    /// HDRP/Unlit, so the materials render with the shaders from the running game.
     /// </summary>
     private static void RetargetBundleShaders()
     {
@@ -184,7 +184,7 @@ internal static class ProtogenPrefabs
         RetargetRenderers(prefab_ears, lit);
         RetargetRenderers(prefab_tail, lit);
         RetargetRenderers(prefab_tank, lit);
-        RetargetMaterial(face_unlit, lit);
+        RetargetMaterial(face_unlit, Shader.Find("HDRP/Unlit"));
         RetargetMaterial(face_lit, lit);
     }
 
