@@ -1,10 +1,8 @@
-using System;
 using System.Reflection;
 using GameNetcodeStuff;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Rendering;
-using Object = UnityEngine.Object;
 
 namespace UpdatedprotogenCommand;
 
@@ -15,7 +13,7 @@ internal static class VisibilityFix
 
 	private static MethodBase TargetMethod()
 	{
-		return AccessTools.Method("CompanyIssuedProtogen.Protogen.ProtogenHandler:LateUpdate", (Type[])null, (Type[])null);
+		return AccessTools.Method("CompanyIssuedProtogen.Protogen.ProtogenHandler:LateUpdate");
 	}
 
 	private static void Postfix(MonoBehaviour __instance)
@@ -23,45 +21,45 @@ internal static class VisibilityFix
 		// Only a public "player" field is looked up; without a player or model the handler is left
 		// untouched.
 		FieldInfo field = __instance.GetType().GetField("player");
-		PlayerControllerB val = ((field == null) ? null : (field.GetValue(__instance) as PlayerControllerB));
-		if (!(bool)(Object)(object)val || !(bool)(Object)(object)val.thisPlayerModel)
+		PlayerControllerB player = field == null ? null : field.GetValue(__instance) as PlayerControllerB;
+		if (!player || !player.thisPlayerModel)
 		{
 			return;
 		}
-		bool flag = Field<bool>(__instance, "isAttached");
-		Renderer val2 = RendererOf(__instance, "bodyRenderer");
-		bool num = (bool)(Object)(object)GameNetworkManager.Instance && (Object)(object)val == (Object)(object)GameNetworkManager.Instance.localPlayerController;
+		bool attached = Field<bool>(__instance, "isAttached");
+		Renderer body = RendererOf(__instance, "bodyRenderer");
+		bool isLocal = GameNetworkManager.Instance && player == GameNetworkManager.Instance.localPlayerController;
 		// Shadow-only applies just when attached, local, alive, and the game has already disabled
 		// the body renderer for first person.
-		bool flag2 = flag && num && (bool)(Object)(object)val2 && !val2.enabled && !val.isPlayerDead;
+		bool shadowOnly = attached && isLocal && body && !body.enabled && !player.isPlayerDead;
 		// A local wearer whose body renderer is hidden stays on the player model's own layer and
 		// only casts a shadow; everyone else is moved to a layer the local camera draws.
-		int num2 = (flag2 ? ((Component)val.thisPlayerModel).gameObject.layer : VisibleLayer(val));
-		Place(__instance, "bodyRenderer", num2, flag2);
-		Place(__instance, "earsRenderer", num2, flag2);
-		Place(__instance, "tailRenderer", num2, flag2);
-		Place(__instance, "tankRenderer", num2, flag2);
-		Renderer val3 = RendererOf(__instance, "armsRenderer");
-		if ((bool)(Object)(object)val3)
+		int layer = shadowOnly ? player.thisPlayerModel.gameObject.layer : VisibleLayer(player);
+		Place(__instance, "bodyRenderer", layer, shadowOnly);
+		Place(__instance, "earsRenderer", layer, shadowOnly);
+		Place(__instance, "tailRenderer", layer, shadowOnly);
+		Place(__instance, "tankRenderer", layer, shadowOnly);
+		Renderer arms = RendererOf(__instance, "armsRenderer");
+		if (arms)
 		{
-			val3.shadowCastingMode = ShadowCastingMode.Off;
+			arms.shadowCastingMode = ShadowCastingMode.Off;
 		}
 		if (!logged)
 		{
 			logged = true;
-			UpdatedprotogenCommand.Plugin.Log.LogInfo((object)"Other protogens stay visible in first person.");
+			Plugin.Log.LogInfo("Other protogens stay visible in first person.");
 		}
 	}
 
 	private static int VisibleLayer(PlayerControllerB player)
 	{
-		int layer = ((Component)player.thisPlayerModel).gameObject.layer;
-		Camera val = (Camera)null;
-		if ((bool)(Object)(object)GameNetworkManager.Instance && (bool)(Object)(object)GameNetworkManager.Instance.localPlayerController)
+		int layer = player.thisPlayerModel.gameObject.layer;
+		Camera camera = null;
+		if (GameNetworkManager.Instance && GameNetworkManager.Instance.localPlayerController)
 		{
-			val = GameNetworkManager.Instance.localPlayerController.gameplayCamera;
+			camera = GameNetworkManager.Instance.localPlayerController.gameplayCamera;
 		}
-		if (!(bool)(Object)(object)val)
+		if (!camera)
 		{
 			// With no local camera, layer 23 falls back to layer 0; any other layer is kept.
 			if (layer != 23)
@@ -70,7 +68,7 @@ internal static class VisibilityFix
 			}
 			return 0;
 		}
-		if ((val.cullingMask & (1 << layer)) != 0)
+		if ((camera.cullingMask & (1 << layer)) != 0)
 		{
 			return layer;
 		}
@@ -78,7 +76,7 @@ internal static class VisibilityFix
 		// empty mask yields 0.
 		for (int i = 0; i < 32; i++)
 		{
-			if ((val.cullingMask & (1 << i)) != 0)
+			if ((camera.cullingMask & (1 << i)) != 0)
 			{
 				return i;
 			}
@@ -88,31 +86,31 @@ internal static class VisibilityFix
 
 	private static void Place(MonoBehaviour handler, string fieldName, int layer, bool shadowOnly)
 	{
-		Renderer val = RendererOf(handler, fieldName);
-		if (!(bool)(Object)(object)val)
+		Renderer renderer = RendererOf(handler, fieldName);
+		if (!renderer)
 		{
 			return;
 		}
-		((Component)val).gameObject.layer = layer;
-		val.shadowCastingMode = (shadowOnly ? ShadowCastingMode.ShadowsOnly : ShadowCastingMode.On);
+		renderer.gameObject.layer = layer;
+		renderer.shadowCastingMode = shadowOnly ? ShadowCastingMode.ShadowsOnly : ShadowCastingMode.On;
 		if (shadowOnly)
 		{
 			// Re-enables the renderer the game turned off so the shadow still draws; ShadowsOnly
 			// keeps the mesh itself hidden.
-			val.enabled = true;
+			renderer.enabled = true;
 		}
-		if (val is SkinnedMeshRenderer val2)
+		if (renderer is SkinnedMeshRenderer skinned)
 		{
 			// Keeps skinned bounds updated so the shadow is not culled while the mesh is off
 			// screen.
-			val2.updateWhenOffscreen = true;
+			skinned.updateWhenOffscreen = true;
 		}
 	}
 
 	private static Renderer RendererOf(MonoBehaviour handler, string fieldName)
 	{
 		FieldInfo field = handler.GetType().GetField(fieldName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-		if (!(field == null))
+		if (field != null)
 		{
 			return field.GetValue(handler) as Renderer;
 		}
@@ -122,7 +120,7 @@ internal static class VisibilityFix
 	private static T Field<T>(MonoBehaviour handler, string fieldName)
 	{
 		FieldInfo field = handler.GetType().GetField(fieldName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-		if (!(field == null))
+		if (field != null)
 		{
 			// Throws if the field holds a value not castable to T; a missing field gives
 			// default(T).
