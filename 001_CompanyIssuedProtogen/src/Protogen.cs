@@ -8,9 +8,7 @@ using HarmonyLib;
 using GameNetcodeStuff;
 using RuntimeNetcodeRPCValidator;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using CompanyIssuedProtogen.Protogen;
-using CompanyIssuedProtogen.Tools;
 
 namespace CompanyIssuedProtogen
 {

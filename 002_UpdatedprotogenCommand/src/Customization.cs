@@ -215,12 +215,12 @@ internal static class Customization
 
         // The kit's own colors are saved here and put back in the finally block, so the Randomize
         // calls see overridden colors only while painting.
-        var original = Field<bool>(kit, "isDark");
+        var originalDark = Field<bool>(kit, "isDark");
         var originalMain = Field<Color>(kit, "mainColor");
         var originalSecondary = Field<Color>(kit, "secondaryColor");
         // Dark layout is forced only when both colors are set; otherwise the kit's own choice is
         // kept.
-        var dark = (look.HasPrimary && look.HasSecondary) || original;
+        var dark = (look.HasPrimary && look.HasSecondary) || originalDark;
         var main = look.HasPrimary ? look.Primary : originalMain;
         var secondary = look.HasSecondary ? look.Secondary : originalSecondary;
 
@@ -240,7 +240,7 @@ internal static class Customization
         }
         finally
         {
-            SetColors(kit, original, originalMain, originalSecondary);
+            SetColors(kit, originalDark, originalMain, originalSecondary);
         }
     }
 
@@ -259,7 +259,7 @@ internal static class Customization
     {
         // The 1024x1024 size has to match the kit's body texture, or Write skips it.
         var pixels = Flat(1024, 1024, dark ? main : secondary);
-        var buddy = Pixels(maskField);
+        var pattern = Pixels(maskField);
         var paws = Pixels("fur_body_paws");
         var pawDetail = Pixels("fur_body_paws_detail");
         var suit = Pixels("fur_body_suit");
@@ -271,9 +271,9 @@ internal static class Customization
         {
             // A missing pattern mask just leaves the flat base; the paw and suit masks are not
             // null-checked.
-            if (buddy is not null && i < buddy.Length)
+            if (pattern is not null && i < pattern.Length)
             {
-                pixels[i] = Color.Lerp(pixels[i], accent, 1 - buddy[i].r);
+                pixels[i] = Color.Lerp(pixels[i], accent, 1 - pattern[i].r);
             }
 
             if (i < paws.Length)
@@ -299,14 +299,14 @@ internal static class Customization
     {
         // 512x512 must match the ear texture size for Write to accept it.
         var pixels = Flat(512, 512, dark ? main : secondary);
-        var buddy = Pixels(maskField);
+        var pattern = Pixels(maskField);
         var inner = Pixels("fur_ears_inner");
         var accent = dark ? secondary : main;
         for (var i = 0; i < pixels.Length; i++)
         {
-            if (buddy is not null && i < buddy.Length)
+            if (pattern is not null && i < pattern.Length)
             {
-                pixels[i] = Color.Lerp(pixels[i], accent, 1 - buddy[i].r);
+                pixels[i] = Color.Lerp(pixels[i], accent, 1 - pattern[i].r);
             }
 
             if (i < inner.Length)
@@ -321,16 +321,16 @@ internal static class Customization
     private static Color[] PaintTail(bool dark, Color main, Color secondary, string maskField)
     {
         var pixels = Flat(512, 512, dark ? main : secondary);
-        var buddy = Pixels(maskField);
+        var pattern = Pixels(maskField);
         var accent = dark ? secondary : main;
-        if (buddy is null)
+        if (pattern is null)
         {
             return pixels;
         }
 
-        for (var i = 0; i < pixels.Length && i < buddy.Length; i++)
+        for (var i = 0; i < pixels.Length && i < pattern.Length; i++)
         {
-            pixels[i] = Color.Lerp(pixels[i], accent, 1 - buddy[i].r);
+            pixels[i] = Color.Lerp(pixels[i], accent, 1 - pattern[i].r);
         }
 
         return pixels;

@@ -317,11 +317,3 @@ namespace UnityEngine.UI
         }
     }
 }
-
-namespace UnityEngine.SceneManagement
-{
-    public struct Scene
-    {
-        public string name;
-    }
-}

@@ -1,4 +1,3 @@
-using System;
 using CompanyIssuedProtogen.Protogen;
 
 using HarmonyLib;
@@ -16,7 +15,7 @@ internal static class HUDManagerPatch
     [HarmonyPatch(typeof(HUDManager), "SetLevelOfPlayer")]
     [HarmonyPostfix]
     public static void HUDManagerPatch_SetLevelOfPlayer_Postfix_Patch(
-        ref HUDManager __instance, PlayerControllerB playerScript, Int32 playerLevelIndex, Boolean hasBeta)
+        ref HUDManager __instance, PlayerControllerB playerScript, int playerLevelIndex, bool hasBeta)
     {
     }
 }

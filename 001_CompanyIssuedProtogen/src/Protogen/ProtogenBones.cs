@@ -1,7 +1,5 @@
-using BepInEx;
 using GameNetcodeStuff;
 using UnityEngine;
-using static CompanyIssuedProtogen.Patches.PlayerPatch;
 
 namespace CompanyIssuedProtogen.Protogen 
 {
@@ -14,11 +12,11 @@ namespace CompanyIssuedProtogen.Protogen
         {
             Transform target = FindMetarig(protogen.player);
 
-            GameObject objects = protogen.gameObject;
+            GameObject protogenObject = protogen.gameObject;
             // The IK handler is there even when no metarig is found, so UpdateIKTargets still
             // finds it. Only a missing one is added, so handlers never stack on one object.
-            if (!objects.GetComponent<SimpleIKHandler>()) objects.AddComponent<SimpleIKHandler>();
-            BoneMimicHandler bones = objects.AddComponent<BoneMimicHandler>();
+            if (!protogenObject.GetComponent<SimpleIKHandler>()) protogenObject.AddComponent<SimpleIKHandler>();
+            BoneMimicHandler bones = protogenObject.AddComponent<BoneMimicHandler>();
 
             // Without a target the returned handler has no pairs, so the avatar stays put but
             // callers still get a non-null component.
@@ -38,10 +36,10 @@ namespace CompanyIssuedProtogen.Protogen
 
             // Fast path: the metarig is normally a direct child of the LOD group; otherwise every
             // descendant, inactive ones included, is searched.
-            var lod3 = player.GetComponentInChildren<LODGroup>();
-            if (lod3)
+            var lodGroup = player.GetComponentInChildren<LODGroup>();
+            if (lodGroup)
             {
-                Transform metarig = lod3.transform.Find("metarig");
+                Transform metarig = lodGroup.transform.Find("metarig");
                 if (metarig) return metarig;
             }
 

@@ -182,7 +182,7 @@ namespace CompanyIssuedProtogen.Protogen
 
         public bool HasDeadBody()
         {
-            return player.isPlayerDead && player.deadBody != null && player.deadBody.gameObject.activeSelf == true;
+            return player.isPlayerDead && player.deadBody != null && player.deadBody.gameObject.activeSelf;
         }
 
         public void UpdateVisuals()
